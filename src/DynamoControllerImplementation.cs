@@ -518,7 +518,7 @@ namespace DynamoPlayer
             DynamoModelWorkflows.SetInputsToWorkspace(body.Inputs);
 
             var graphStatus = DynamoModelWorkflows.ComputeGraphState(body.IgnoreInputs.GetValueOrDefault());
-            if (graphStatus == GraphStatus.MissingInput)
+            if (graphStatus == GraphStatus.RequiredInputMissing)
             {
                 throw new DynamoApiException("Review inputs", ErrorCode.BadInput, "Missing a value for some input nodes.");
             }
@@ -539,7 +539,7 @@ namespace DynamoPlayer
 
             return new RunNodeResult
             {
-                Node = BasicNodesHandlers.DynamoToPlayerNode(target, PlayerHost.DynamoModel, this._logger, includeCustomNodeInputs: true),
+                Node = BasicNodesHandlers.DynamoToPlayerNode(target, PlayerHost.DynamoModel, this._logger, getValues: true),
                 Issues = BasicNodesHandlers.GetIssues(target),
             };
         }

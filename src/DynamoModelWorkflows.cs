@@ -222,7 +222,7 @@ namespace DynamoPlayer
             {
                 // Tessellation is limited here, so the output can be coarser than the full
                 // preview.
-                var renderPackage = runner.RequestVisualUpdate(node, limitTessellation: true);
+                var renderPackage = runner.RequestVisualUpdate(node, forceUpdate: true);
                 if (renderPackage == null)
                 {
                     continue;
@@ -486,7 +486,7 @@ namespace DynamoPlayer
                 return true;
             }
 
-            if (String.IsNullOrEmpty(eventData))
+            if (string.IsNullOrEmpty(eventData))
             {
                 Logger.LogError("TrackEvent : invalid input params");
                 return false;

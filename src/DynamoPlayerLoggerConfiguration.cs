@@ -10,7 +10,7 @@ namespace DynamoPlayer
         /// <summary>
         /// If set, it will be used by Dynamo as the log level.
         /// </summary>
-        public LogLevel? DynamoLogLevel { get; set; } = null;
+        public Dynamo.Logging.LogLevel? DynamoLogLevel { get; set; } = null;
 
         /// <summary>
         /// This is the maximum log level supported by logger messages. Log messages with a higher level than this will not be logged.
