@@ -24,10 +24,17 @@ namespace DynamoPlayer
 
             if (dynamoModel.CLIMode)
             {
-                View3d = RenderUtils.SetUpHelix3DView(dynamoModel);
+                View3d = SetUpHelix3DView(dynamoModel);
             }
 
         }
+
+        /// <summary>
+        /// Kept out of the constructor so that a runtime without WPF loads RenderUtils only when a
+        /// CLI-mode model needs the view.
+        /// </summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private static Watch3DView SetUpHelix3DView(DynamoModel dynamoModel) => RenderUtils.SetUpHelix3DView(dynamoModel);
 
         /// <summary>
         /// Queued at ApplicationIdle so each pass runs after other dispatcher work. Without

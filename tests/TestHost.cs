@@ -66,7 +66,7 @@ namespace DynamoPlayer.Tests
         {
             var frame = new DispatcherFrame();
             var dispatcher = Dispatcher.CurrentDispatcher;
-            task.ContinueWith(_ => dispatcher.BeginInvoke(new Action(() => frame.Continue = false)));
+            task.ContinueWith(_ => dispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(() => frame.Continue = false)));
             Dispatcher.PushFrame(frame);
         }
     }

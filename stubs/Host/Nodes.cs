@@ -159,7 +159,7 @@ namespace Dynamo.Graph.Nodes
             var data = index < inputs.Count ? inputs[index] : null;
             if (data == null)
             {
-                throw new InvalidOperationException("Input " + index + " is not connected.");
+                throw new InvalidOperationException("Input " + index + " has no value.");
             }
 
             return data.Data;
@@ -249,9 +249,12 @@ namespace Dynamo.Graph.Nodes.ZeroTouch
             var type = AppDomain.CurrentDomain.GetAssemblies().Select(a => a.GetType(typeName)).FirstOrDefault(t => t != null)
                 ?? throw new InvalidOperationException("Type " + typeName + " not found.");
             var args = Enumerable.Range(0, InPorts.Count).Select(i => Input(inputs, i)).ToArray();
+            // Among overloads, the one whose parameter types match the signature's is taken first.
+            var typeNames = parts.Length > 1 ? parts[1].Split(',') : new string[0];
             var method = type.GetMethods(System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Static)
-                .FirstOrDefault(m => m.Name == methodName && m.GetParameters().Length == args.Length)
-                ?? throw new InvalidOperationException("Method " + parts[0] + " not found.");
+                .Where(m => m.Name == methodName && m.GetParameters().Length == args.Length)
+                .OrderBy(m => m.GetParameters().Zip(typeNames, (p, n) => Matches(p.ParameterType, n.Trim())).All(b => b) ? 0 : 1)
+                .FirstOrDefault() ?? throw new InvalidOperationException("Method " + parts[0] + " not found.");
             var parameters = method.GetParameters();
             for (int i = 0; i < args.Length; i++)
             {
@@ -266,6 +269,12 @@ namespace Dynamo.Graph.Nodes.ZeroTouch
             {
                 throw e.InnerException;
             }
+        }
+
+        private static bool Matches(Type type, string name)
+        {
+            var aliases = new Dictionary<string, Type> { ["double"] = typeof(double), ["int"] = typeof(int), ["long"] = typeof(long), ["bool"] = typeof(bool), ["string"] = typeof(string) };
+            return name == "var" || type.Name.Equals(name, StringComparison.OrdinalIgnoreCase) || type.FullName == name || aliases.TryGetValue(name, out var alias) && alias == type;
         }
 
         private static object ConvertArgument(object value, Type type)
