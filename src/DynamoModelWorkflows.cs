@@ -220,8 +220,7 @@ namespace DynamoPlayer
 
             foreach(var node in nodesWithPreviews)
             {
-                // Tessellation is limited here, so the output can be coarser than the full
-                // preview.
+                // The update is forced, so each node is tessellated again for the output.
                 var renderPackage = runner.RequestVisualUpdate(node, forceUpdate: true);
                 if (renderPackage == null)
                 {
