@@ -26,19 +26,17 @@ namespace Dynamo.Core
 
     public class CustomNodeInfo
     {
-        public CustomNodeInfo(string path, string name, Version version, bool isPackageMember)
+        public CustomNodeInfo(string path, string name, Version version)
         {
             Path = path;
             Name = name;
             Version = version;
-            IsPackageMember = isPackageMember;
         }
 
         public string Path { get; }
         public string Name { get; }
         /// <summary>Null when the definition file gives none.</summary>
         public Version Version { get; }
-        public bool IsPackageMember { get; }
     }
 
     public class CustomNodeManager
@@ -63,7 +61,7 @@ namespace Dynamo.Core
             var isPackage = isPackageMember || IsPackageFolder(path);
             foreach (var file in Directory.EnumerateFiles(path, "*.dyf", isPackage ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly))
             {
-                var info = ReadInfo(Path.GetFullPath(file), isPackage);
+                var info = ReadInfo(Path.GetFullPath(file));
                 if (info != null)
                 {
                     nodeInfos[info.Path] = info;
@@ -80,14 +78,14 @@ namespace Dynamo.Core
 
         private static bool IsPackageFolder(string dir) => File.Exists(Path.Combine(dir, PackageLoader.HeaderFileName));
 
-        private static CustomNodeInfo ReadInfo(string file, bool isPackageMember)
+        private static CustomNodeInfo ReadInfo(string file)
         {
             try
             {
                 var json = JObject.Parse(File.ReadAllText(file));
                 var name = (string)json["Name"];
                 return string.IsNullOrWhiteSpace(name) ? null
-                    : new CustomNodeInfo(file, name, DependencyVersion.Parse((string)json["Version"]), isPackageMember);
+                    : new CustomNodeInfo(file, name, DependencyVersion.Parse((string)json["Version"]));
             }
             catch (Exception)
             {

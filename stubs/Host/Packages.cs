@@ -71,8 +71,6 @@ namespace Dynamo.PackageManager
 
         private readonly List<Package> localPackages = new List<Package>();
 
-        public IEnumerable<Package> LocalPackages => localPackages;
-
         public IEnumerable<Package> LoadedPackages => localPackages.Where(p => p.Loaded);
 
         /// <summary>
