@@ -98,7 +98,8 @@ namespace DynamoPlayer
                     // selection.
                     if (!node.IsInputNode || !node.IsSetAsInput)
                     {
-                        status = GraphStatus.Busy;
+                        if (status != GraphStatus.Error)
+                            status = GraphStatus.Busy;
                     }
                     else if(SelectionBaseNodeHandler.TryCast(node, out SelectionBaseNodeHandler selectionNode))
                     {
@@ -111,8 +112,7 @@ namespace DynamoPlayer
                 }
                 else if (node.State == ElementState.Error)
                 {
-                    // Error is set for each node in error, but a later node can still overwrite it
-                    // with Busy through the warning branch.
+                    // Error is set for each node in error, and no later node lowers it.
                     status = GraphStatus.Error;
                 }
                 else if (status == GraphStatus.ReadyForEval)

@@ -263,14 +263,14 @@ namespace DynamoPlayer
 
                     int i = 0;
 
-                    // Unlike the mixed-colour branch and the point branch, this one never sets
-                    // BLEND, so a transparent uniform line colour is drawn opaque.
                     if (allUniform)
                     {
                         var lineBuilder = new MeshBuilder<VertexPosition>("line");
                         var materialToUse = defaultLineMaterial
                       .Clone()
                       .WithBaseColor(color);
+                        if (hasTransparency)
+                            materialToUse.WithAlpha(AlphaMode.BLEND);
 
                         foreach (var count in gltfPackage.LineStripVertexCounts)
                         {

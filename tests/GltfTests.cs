@@ -104,7 +104,7 @@ namespace DynamoPlayer.Tests
         [Theory]
         [InlineData("mesh", AlphaMode.BLEND, PrimitiveType.TRIANGLES)]
         [InlineData("point", AlphaMode.BLEND, PrimitiveType.POINTS)]
-        [InlineData("line", AlphaMode.OPAQUE, PrimitiveType.LINES)] // the uniform line branch never sets BLEND
+        [InlineData("line", AlphaMode.BLEND, PrimitiveType.LINES)]
         public void UniformColourGoesToTheMaterialAndBlendsWhenTransparent(string kind, AlphaMode alpha, PrimitiveType type)
         {
             var package = kind == "mesh" ? Mesh(Glass) : kind == "point" ? Points(Glass) : Lines(Glass, 2);

@@ -204,6 +204,8 @@ namespace DynamoPlayer.Tests
             Assert.Equal(GraphStatus.Error, h.Workflows.ComputeGraphState(false));
             nodes[3].SetState(ElementState.Warning, "odd");
             Assert.Equal(GraphStatus.Busy, h.Workflows.ComputeGraphState(false));
+            selection.SetState(ElementState.Error, "failed");
+            Assert.Equal(GraphStatus.Error, h.Workflows.ComputeGraphState(false));
         }
 
         [Fact]
