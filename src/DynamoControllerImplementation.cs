@@ -221,6 +221,8 @@ namespace DynamoPlayer
 
             if (removeCount < 1)
                 throw new HttpListenerException((int)HttpStatusCode.NotFound, "Folder ID not found.");
+
+            PreferenceSettingInstance.Save(PathManager.Instance.PreferenceFilePath);
         }
 
         private DynamoPlayerFolderGroup FindFolderGroup(string playerId)
@@ -324,7 +326,7 @@ namespace DynamoPlayer
 
             PreferenceSettingInstance.Save(PathManager.Instance.PreferenceFilePath);
 
-            return group.Folders.Select(f => f.ToPlayer()).ToList();
+            return GetFolderList(playerId);
         }
 
         /// <inheritdoc />

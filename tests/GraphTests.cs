@@ -55,8 +55,20 @@ namespace DynamoPlayer.Tests
             Assert.Equal(new bool?[] { false, true }, list.Select(f => f.IsDefault));
             Assert.True(PreferenceSettings.Instance.IsTrustedLocation(a));
 
-            var replaced = h.Call(c => c.PutFolderIdAsync(new GraphFolder { Id = "1", DisplayName = "A2", Path = b }, "player", "1"));
-            Assert.Equal(new[] { "A2", "B" }, replaced.Select(f => f.DisplayName));
+            var docs = Directory.CreateDirectory(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "player-tests-" + Guid.NewGuid().ToString("N"))).FullName;
+            Directory.Delete(b);
+            try
+            {
+                var replaced = h.Call(c => c.PutFolderIdAsync(new GraphFolder { Id = "1", DisplayName = "A2", Path = docs }, "player", "1"));
+                Assert.Equal(new[] { "A2", "B" }, replaced.Select(f => f.DisplayName));
+                Assert.Equal(new[] { docs, b }, replaced.Select(f => f.Path));
+                Assert.Equal(new bool?[] { true, false }, replaced.Select(f => f.IsValid));
+            }
+            finally
+            {
+                Directory.Delete(docs);
+            }
+
             h.Call(c => c.DeleteFolderIdAsync("player", "2"));
             Assert.Single(h.Call(c => c.GetFoldersListAsync("player")));
 
@@ -69,6 +81,9 @@ namespace DynamoPlayer.Tests
             Assert.All(notFound, call => Assert.Equal(404, Assert.Throws<HttpListenerException>(call).NativeErrorCode));
             Assert.Equal(400, Assert.Throws<HttpListenerException>(() => h.Call(c => c.PutFolderIdAsync(new GraphFolder { Id = "1", Path = a }, "player", "2"))).NativeErrorCode);
             Assert.Throws<ApplicationException>(() => h.Call(c => c.PostFolderAsync(new GraphFolder { Id = "3", Path = Path.Combine(h.Folder, "missing") }, "player")));
+
+            new DynamoModel();
+            Assert.Equal(new[] { "1" }, PreferenceSettings.Instance.DynamoPlayerFolderGroups.Single().Folders.Select(f => f.Id));
         }
 
         [Fact]
