@@ -379,7 +379,7 @@ namespace DynamoPlayer
             // Every builder added above is merged into a single binary glTF (GLB) buffer.
             var model = scene.ToGltf2();
             var result = model.WriteGLB();
-            return result.Array;
+            return result.ToArray();
         }
 
         /// <summary>

@@ -26,7 +26,7 @@ namespace DynamoPlayer
 
         public void SetException(string message)
         {
-            _taskCompletionSource.SetException(new Exception(message));
+            _taskCompletionSource.TrySetException(new Exception(message));
         }
 
         public void Complete()

@@ -63,10 +63,10 @@ namespace DynamoPlayer
             {
                 State = AppState.Started;
 
-                // Events must be enabled before Exited is raised; the handler then sets the state
-                // back to None.
-                _playerProcess.EnableRaisingEvents = true;
+                // The handler is attached before events are enabled, so an Exited raised at once
+                // still sets the state back to None.
                 _playerProcess.Exited += OnPlayerAppProcessExited;
+                _playerProcess.EnableRaisingEvents = true;
             }
             else
             {
@@ -108,8 +108,9 @@ namespace DynamoPlayer
                 var commandLine = string.Empty;
                 try
                 {
-                    var searcher = new ManagementObjectSearcher(query);
-                    foreach (var item in searcher.Get())
+                    using var searcher = new ManagementObjectSearcher(query);
+                    using var results = searcher.Get();
+                    foreach (var item in results)
                     {
                         commandLine += item["CommandLine"]?.ToString();
                     }
@@ -145,7 +146,7 @@ namespace DynamoPlayer
             };
 
             // newProcess can returns null if app already exist.
-            Process.Start(startInfo);
+            Process.Start(startInfo)?.Dispose();
         }
         
         protected virtual string AppProcessName()

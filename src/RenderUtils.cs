@@ -55,11 +55,11 @@ namespace DynamoPlayer
             grid.Children.Add(wv);
             _window.Show();
 
-            // Closes the hidden window on model shutdown; it is kept in a static field, so calling
-            // setup again replaces the earlier reference.
+            // Closes this setup's hidden window on model shutdown; the static field only holds the
+            // latest one.
             model.ShutdownCompleted += (m) =>
             {
-                _window.Close();
+                w.Close();
             };
 
             return wv;
