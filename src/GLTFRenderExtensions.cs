@@ -8,7 +8,7 @@ namespace DynamoPlayer
     /// Conversions between the host's render data (Z-up, doubles, RGBA bytes) and the Y-up
     /// System.Numerics values that GLTFRenderPackage keeps.
     /// </summary>
-    internal static class GTLFRenderExtensions
+    internal static class GLTFRenderExtensions
     {
         /// <summary>
         /// Checks an inclusive index range against a list.

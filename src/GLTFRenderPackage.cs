@@ -151,7 +151,7 @@ namespace DynamoPlayer
         {
             // A range must fit within the line vertices already added, so ranges have to be
             // registered after their vertices.
-            if(!GTLFRenderExtensions.ValidateRange<Vector3>(startIndex, endIndex, LinePositions, out string errMessage))
+            if(!GLTFRenderExtensions.ValidateRange<Vector3>(startIndex, endIndex, LinePositions, out string errMessage))
             {
                 throw new Exception(errMessage);
             }
@@ -169,7 +169,7 @@ namespace DynamoPlayer
         {
             // Mesh ranges are checked against positions already added, and an ID may be registered
             // only once.
-            if (!GTLFRenderExtensions.ValidateRange<Vector3>(startIndex, endIndex, MeshPositions, out string errMessage))
+            if (!GLTFRenderExtensions.ValidateRange<Vector3>(startIndex, endIndex, MeshPositions, out string errMessage))
             {
                 throw new Exception(errMessage);
             }
@@ -251,17 +251,17 @@ namespace DynamoPlayer
 
         public void AddLabel(string label, double x, double y, double z)
         {
-            _labelPlaces.Add(new Tuple<string, Vector3>(label, GTLFRenderExtensions.Vector3ForYUp(x, y, z)));
+            _labelPlaces.Add(new Tuple<string, Vector3>(label, GLTFRenderExtensions.Vector3ForYUp(x, y, z)));
         }
 
         public void AddLineStripVertex(double x, double y, double z)
         {
-            LinePositions.Add(GTLFRenderExtensions.Vector3ForYUp(x, y, z));
+            LinePositions.Add(GLTFRenderExtensions.Vector3ForYUp(x, y, z));
         }
 
         public void AddLineStripVertexColor(byte red, byte green, byte blue, byte alpha)
         {
-            LineColors.Add(GTLFRenderExtensions.Vector4FromBytes(red, green, blue, alpha));
+            LineColors.Add(GLTFRenderExtensions.Vector4FromBytes(red, green, blue, alpha));
         }
 
         public void AddLineStripVertexCount(int n)
@@ -286,12 +286,12 @@ namespace DynamoPlayer
         {
             // Index equals the position's slot, so points index themselves in insertion order.
             _pointIndices.Add(PointPositions.Count);
-            PointPositions.Add(GTLFRenderExtensions.Vector3ForYUp(x, y, z));
+            PointPositions.Add(GLTFRenderExtensions.Vector3ForYUp(x, y, z));
         }
 
         public void AddPointVertexColor(byte red, byte green, byte blue, byte alpha)
         {
-            PointColors.Add(GTLFRenderExtensions.Vector4FromBytes(red, green, blue, alpha));
+            PointColors.Add(GLTFRenderExtensions.Vector4FromBytes(red, green, blue, alpha));
         }
         /// <summary>
         /// Add a Texture Map that references a range of vertices.
@@ -300,7 +300,7 @@ namespace DynamoPlayer
         {
             // Texture ranges are validated against mesh colours, not positions, so colours must be
             // added before a texture map.
-            if (!GTLFRenderExtensions.ValidateRange<Vector4>(startIndex, endIndex, MeshColors, out string errMsg))
+            if (!GLTFRenderExtensions.ValidateRange<Vector4>(startIndex, endIndex, MeshColors, out string errMsg))
             {
                 throw new Exception(errMsg);
             }
@@ -323,17 +323,17 @@ namespace DynamoPlayer
             // Mesh indices are sequential with no vertex sharing; this matches MeshPositions only
             // while both lists are appended in step.
             _meshIndices.Add(_meshIndices.Count);
-            MeshPositions.Add(GTLFRenderExtensions.Vector3ForYUp(x, y, z));
+            MeshPositions.Add(GLTFRenderExtensions.Vector3ForYUp(x, y, z));
         }
 
         public void AddTriangleVertexColor(byte red, byte green, byte blue, byte alpha)
         {
-            MeshColors.Add(GTLFRenderExtensions.Vector4FromBytes(red, green, blue, alpha));
+            MeshColors.Add(GLTFRenderExtensions.Vector4FromBytes(red, green, blue, alpha));
         }
 
         public void AddTriangleVertexNormal(double x, double y, double z)
         {
-            MeshNormalsList.Add(GTLFRenderExtensions.Vector3ForYUp(x, y, z));
+            MeshNormalsList.Add(GLTFRenderExtensions.Vector3ForYUp(x, y, z));
         }
 
         public void AddTriangleVertexUV(double u, double v)
@@ -506,37 +506,37 @@ namespace DynamoPlayer
         {
             // Start and end are inclusive indices into existing colours, so colours must exist
             // before they can be recoloured.
-            if (!GTLFRenderExtensions.ValidateRange<Vector4>(startIndex, endIndex, LineColors, out string errMsg))
+            if (!GLTFRenderExtensions.ValidateRange<Vector4>(startIndex, endIndex, LineColors, out string errMsg))
             {
                 throw new Exception(errMsg);
             }
             for (int i = startIndex; i <= endIndex; i++)
             {
-                LineColors[i] = GTLFRenderExtensions.Vector4FromBytes(red, green, blue, alpha);
+                LineColors[i] = GLTFRenderExtensions.Vector4FromBytes(red, green, blue, alpha);
             }
         }
 
         public void UpdateMeshVertexColorForRange(int startIndex, int endIndex, byte red, byte green, byte blue, byte alpha)
         {
-            if (!GTLFRenderExtensions.ValidateRange<Vector4>(startIndex, endIndex, MeshColors, out string errMsg))
+            if (!GLTFRenderExtensions.ValidateRange<Vector4>(startIndex, endIndex, MeshColors, out string errMsg))
             {
                 throw new Exception(errMsg);
             }
             for (int i = startIndex; i <= endIndex; i++)
             {
-                MeshColors[i] = GTLFRenderExtensions.Vector4FromBytes(red, green, blue, alpha);
+                MeshColors[i] = GLTFRenderExtensions.Vector4FromBytes(red, green, blue, alpha);
             }
         }
 
         public void UpdatePointVertexColorForRange(int startIndex, int endIndex, byte red, byte green, byte blue, byte alpha)
         {
-            if (!GTLFRenderExtensions.ValidateRange<Vector4>(startIndex, endIndex, PointColors, out string errMsg))
+            if (!GLTFRenderExtensions.ValidateRange<Vector4>(startIndex, endIndex, PointColors, out string errMsg))
             {
                 throw new Exception(errMsg);
             }
             for (int i = startIndex; i <= endIndex; i++)
             {
-                PointColors[i] = GTLFRenderExtensions.Vector4FromBytes(red, green, blue, alpha);
+                PointColors[i] = GLTFRenderExtensions.Vector4FromBytes(red, green, blue, alpha);
             }
         }
     }
