@@ -390,7 +390,7 @@ namespace DynamoPlayer
                     Options = dropDownNode.Items.Select(i => i.Name).ToList()
                 };
                 
-                var node1 = new Node()
+                var playerNode = new Node()
                 {
                     ValueSchema = new ValueSchema(ForgeDataSchemaType.STRING),
                     NodeTypeProperties = dropDownProperties
@@ -403,26 +403,26 @@ namespace DynamoPlayer
                     // duplicate option names distinguishable.
                     var value = dropDownProperties?.Options[dropDownNode.SelectedIndex];
                     
-                    node1.Value = $"{dropDownNode.SelectedIndex}:{value}";
-                    node1.ValueString = Converters.SingleValueContainer(value);
+                    playerNode.Value = $"{dropDownNode.SelectedIndex}:{value}";
+                    playerNode.ValueString = Converters.SingleValueContainer(value);
                 }
 
-                return node1;
+                return playerNode;
             }
 
             if (node is UnitsUI.UnitInput unitNode)
             {
-                var node1 = new Node()
+                var playerNode = new Node()
                 {
                     Value = unitNode.Value,
                     ValueSchema = new ValueSchema(ForgeDataSchemaType.STRING)
                 };
                 if (unitNode.Value != null)
                 {
-                    node1.ValueString = Converters.SingleValueContainer(unitNode.Value);
+                    playerNode.ValueString = Converters.SingleValueContainer(unitNode.Value);
                 }
 
-                return node1;
+                return playerNode;
             }
 
             if (node is UnitsUI.LengthFromString lengthNode)
@@ -437,7 +437,7 @@ namespace DynamoPlayer
             if (SelectionBaseNodeHandler.TryCast(node, out var selection))
             {
                 // This count is computed but not used below.
-                var nodeIds = selection.Selection.Count();
+                var selectionCount = selection.Selection.Count();
 
                 // Selected element ids are read back from the node's XML serialization, one per
                 // "instance" child that has an "id" attribute.

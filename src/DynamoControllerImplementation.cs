@@ -344,9 +344,7 @@ namespace DynamoPlayer
 
         internal GraphInfo GetGraphInfoFromCurrentWorkspace(GraphInfoOptions options, bool getNodeValues)
         {
-            var generation = PlayerHost.CurrentWorkspace;
-            var info = GraphInfoFromWorkspace(options, getNodeValues, generation);
-            return info;
+            return GraphInfoFromWorkspace(options, getNodeValues, PlayerHost.CurrentWorkspace);
         }
 
         private GraphInfo GetGraphInfoFromRequestBody(GraphInfoRequest body)

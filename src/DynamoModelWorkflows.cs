@@ -634,9 +634,9 @@ namespace DynamoPlayer
                     if (!string.IsNullOrEmpty(graphPath.Path))
                         PathHelper.isValidJson(graphPath.Path, out graphJson, out _);
                 }
-                else if (graphTarget is JsonGraphTarget graphJsonFromFile)
+                else if (graphTarget is JsonGraphTarget jsonTarget)
                 {
-                    graphJson = Converters.ToContentsString(graphJsonFromFile);
+                    graphJson = Converters.ToContentsString(jsonTarget);
                 }
                 else if (graphTarget is CurrentGraphTarget)
                 {
@@ -747,11 +747,11 @@ namespace DynamoPlayer
                 };
             }
 
-            var lsmCustomData = workspace.ExtensionData.FirstOrDefault(data => data.Name == "Properties");
-            if (lsmCustomData is not null)
+            var propertiesData = workspace.ExtensionData.FirstOrDefault(data => data.Name == "Properties");
+            if (propertiesData is not null)
             {
                 // The data is cast directly, so Properties data of another type throws.
-                metadata.CustomProperties = (IDictionary<string, string>)lsmCustomData.Data;
+                metadata.CustomProperties = (IDictionary<string, string>)propertiesData.Data;
             }
            
             return metadata;

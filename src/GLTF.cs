@@ -137,12 +137,12 @@ namespace DynamoPlayer
                         // The stride is in bytes at 4 bytes per pixel. A stride of 1024 over
                         // 262144 bytes gives a 256 × 256 image.
                         var pngImage = PngBuilder.FromBgra32Pixels(new EnumerableByteStream(RgbaToBgra(pixels)), stride / 4, pixels.Length / stride, true);
-                        var bytePngImage =  pngImage.Save(new PngBuilder.SaveOptions
+                        var pngBytes = pngImage.Save(new PngBuilder.SaveOptions
                         {
                             AttemptCompression = true
                         });
 
-                        var image = new MemoryImage(bytePngImage);
+                        var image = new MemoryImage(pngBytes);
 
                         // Textured surfaces start from the unlit line material, so lighting does
                         // not change the texture colours.
@@ -299,7 +299,7 @@ namespace DynamoPlayer
                     }
                     else 
                     {
-                        var lineBuilder2 = new MeshBuilder<VertexPosition, VertexColor1>("line");
+                        var lineBuilder = new MeshBuilder<VertexPosition, VertexColor1>("line");
                         var materialToUse = defaultLineMaterial.Clone();
                         if (hasTransparency)
                             materialToUse.WithAlpha(AlphaMode.BLEND);
@@ -311,7 +311,7 @@ namespace DynamoPlayer
 
                             i += count;
 
-                            var primitiveToUse = lineBuilder2.UsePrimitive(materialToUse, 2);
+                            var primitiveToUse = lineBuilder.UsePrimitive(materialToUse, 2);
 
                             // Same shared-enumerator walk as the uniform branch. The last index of
                             // each strip is consumed without adding a segment.
@@ -329,7 +329,7 @@ namespace DynamoPlayer
                                     new VertexColor1(color2)));
                             }
                         }
-                        scene.AddRigidMesh(lineBuilder2, Matrix4x4.Identity);
+                        scene.AddRigidMesh(lineBuilder, Matrix4x4.Identity);
                     }
                 }
 

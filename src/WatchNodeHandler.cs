@@ -199,9 +199,9 @@ namespace DynamoPlayer
                         ? new List<string>()
                         : new List<string>(path);
                     itemPath.Add(key);
-                    var childitem = ProcessWatchTree(list[idx], itemPath);
+                    var childItem = ProcessWatchTree(list[idx], itemPath);
 
-                    item.Items.Add(key, childitem);
+                    item.Items.Add(key, childItem);
                 }
 
                 item.Value = "List";
