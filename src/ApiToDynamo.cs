@@ -1,7 +1,6 @@
 using System;
 using Dynamo.Configuration;
 using Dynamo.Graph.Workspaces;
-using DynamoPlayer;
 
 namespace DynamoPlayer
 {

@@ -401,7 +401,7 @@ namespace DynamoPlayer
                 {
                     // Value is encoded as "index:name", for example "2:Wall"; the index keeps
                     // duplicate option names distinguishable.
-                    var value = dropDownProperties?.Options[dropDownNode.SelectedIndex];
+                    var value = dropDownProperties.Options[dropDownNode.SelectedIndex];
                     
                     playerNode.Value = $"{dropDownNode.SelectedIndex}:{value}";
                     playerNode.ValueString = Converters.SingleValueContainer(value);

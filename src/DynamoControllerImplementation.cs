@@ -248,7 +248,7 @@ namespace DynamoPlayer
         /// If a player group does not exist in preferences for the instanced playerId already, a new group will be created.
         /// A player group may contain multiple folders in it.
         /// </summary>
-        /// <param name="body">The payload reqest body containing the player graph folder.</param>
+        /// <param name="body">The payload request body containing the player graph folder.</param>
         /// <param name="playerId">The player entry point id to place the folder properties into.</param>
         private void PostFolder(GraphFolder body, string playerId)
         {
@@ -362,7 +362,7 @@ namespace DynamoPlayer
 
             if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("DAAS_READONLYMODE")))
             {
-                if ((options.Dependencies.GetValueOrDefault() || options.Issues.GetValueOrDefault()))
+                if (options.Dependencies.GetValueOrDefault() || options.Issues.GetValueOrDefault())
                 {
                     DynamoModelWorkflows.LoadDependencies(body.Target);
                 }
@@ -382,8 +382,7 @@ namespace DynamoPlayer
             {
                 try
                 {
-                    var json = string.Empty;
-                    if (!PathHelper.isValidJson(filePath, out json, out var ex))
+                    if (!PathHelper.isValidJson(filePath, out var json, out _))
                         throw new ApplicationException("Invalid input"); // catch
 
                     var jsonObject = Newtonsoft.Json.JsonConvert.DeserializeObject<DynamoWorkspaceJson>(json);

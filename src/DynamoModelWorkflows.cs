@@ -104,7 +104,7 @@ namespace DynamoPlayer
                     else if(SelectionBaseNodeHandler.TryCast(node, out SelectionBaseNodeHandler selectionNode))
                     {
                         if (!ignoreMissingInputs &&
-                        (selectionNode.Selection.Any() != true))
+                        !selectionNode.Selection.Any())
                         {
                             return GraphStatus.RequiredInputMissing;
                         }
@@ -465,7 +465,7 @@ namespace DynamoPlayer
         }
 
         /// <summary>
-        /// Track analitics event.
+        /// Track analytics event.
         /// </summary>
         /// <param name="eventData">JSON string with event data.
         /// The structure is: 
@@ -709,9 +709,9 @@ namespace DynamoPlayer
 
         private static GraphMetadata GetGraphMetadata(HomeWorkspaceModel workspace, DynamoModel dynamoModel)
         {
-            // This Dictionary maps Dynamo's LinterManager.ActiveLinter.Name (LinterManager is tricky to access directly) to PlayerAPI's RunEnvironentType.
+            // This Dictionary maps Dynamo's LinterManager.ActiveLinter.Name (LinterManager is tricky to access directly) to PlayerAPI's RunEnvironmentType.
             // For example if the user has the Generative Design linter added, the Dynamo's LinterManager.ActiveLinter.Name name for it will be
-            // "Generative Design" so we are mapping that name to RunEnvironentType.GenerativeDesign.
+            // "Generative Design" so we are mapping that name to RunEnvironmentType.GenerativeDesign.
             Dictionary<string, RunEnvironmentType> envMap = new()
             {
                 { "Generative Design", RunEnvironmentType.GenerativeDesign }

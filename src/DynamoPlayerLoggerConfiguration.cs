@@ -3,7 +3,7 @@ using Dynamo.Logging;
 namespace DynamoPlayer
 {
     /// <summary>
-    /// Defines a configuraiton used in <c>DynamoPlayerLogger</c> initialization.
+    /// Defines a configuration used in <c>DynamoPlayerLogger</c> initialization.
     /// </summary>
     public class DynamoPlayerLoggerConfiguration
     {

@@ -181,7 +181,7 @@ namespace DynamoPlayer
                                 )
                             );
                         }
-                        // To apply texture we must add to the array a dummy identity matrix represently the AffineTransform.
+                        // To apply texture we must add to the array a dummy identity matrix representing the AffineTransform.
                         scene.AddRigidMesh(meshBuilder, Matrix4x4.Identity);
                         // Textured ranges are added to the mesh exclusions, so these triangles are
                         // not drawn a second time without the texture.

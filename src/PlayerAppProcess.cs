@@ -145,7 +145,7 @@ namespace DynamoPlayer
                 UseShellExecute = true
             };
 
-            // newProcess can returns null if app already exist.
+            // Process.Start can return null if the app already exists.
             Process.Start(startInfo)?.Dispose();
         }
         

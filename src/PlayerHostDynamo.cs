@@ -55,7 +55,7 @@ namespace DynamoPlayer
         /// <summary>
         /// Whether there is player action set and it requires UI to run 
         /// </summary>
-        protected bool ActionRequiresUI => HasAction() == true && _action.RequiresUI == true;
+        protected bool ActionRequiresUI => HasAction() && _action.RequiresUI;
 
         public void HandleHostShutdown()
         {

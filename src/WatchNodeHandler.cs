@@ -162,7 +162,7 @@ namespace DynamoPlayer
                 return result;
             }
             
-            return data?.ToString();
+            return data.ToString();
         }
 
         /// <summary>
